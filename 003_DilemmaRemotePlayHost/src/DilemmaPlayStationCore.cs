@@ -162,9 +162,9 @@ internal static class PlayStationControlChannel
                     tcp,
                     stream,
                     crypto,
-                    encryptedCounter: 5,
-                    responseCounter: 1,
-                    initialBuffer: responseRead.Remainder);
+                    localCounter: 5,
+                    remoteCounter: 1,
+                    pendingBytes: responseRead.Remainder);
 
                 return new PlayStationControlAuthenticationResult(
                     response.StatusCode,

@@ -42,7 +42,7 @@ internal sealed class PlayStationAudioOutput : IDisposable
         }
 
         _format = format;
-        _decoder = OpusDecoder.Create((int)format.SampleRate, format.Channels);
+        _decoder = new OpusDecoder((int)format.SampleRate, format.Channels);
         // Sized for one full frame across all channels, interleaved; reused for every decode on
         // the worker thread.
         _pcm = new short[format.FrameSize * format.Channels];

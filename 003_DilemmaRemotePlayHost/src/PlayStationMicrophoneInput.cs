@@ -87,7 +87,7 @@ internal sealed class PlayStationMicrophoneInput : IDisposable
 
     public void Start()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_disposed) throw new ObjectDisposedException(GetType().FullName);
         // Repeated calls are ignored so recording is never started twice.
         if (_started)
         {

@@ -43,7 +43,7 @@ internal static class PlayStationProtocolPreflight
         IPAddress[] addresses;
         try
         {
-            addresses = await Dns.GetHostAddressesAsync(host, ct);
+            addresses = await Dns.GetHostAddressesAsync(host).WaitAsync(ct);
         }
         catch (Exception ex) when (ex is SocketException or ArgumentException)
         {

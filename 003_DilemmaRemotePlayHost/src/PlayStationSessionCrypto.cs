@@ -72,7 +72,7 @@ internal sealed class PlayStationSessionCrypto
 
         byte[] iv;
         using (var hmac = new HMACSHA256(IvHmacKey))
-            iv = hmac.ComputeHash(counterInput)[..16];
+            iv = hmac.ComputeHash(counterInput).AsSpan(0, 16).ToArray();
 
         using var aes = Aes.Create();
         aes.KeySize = 128;
@@ -89,7 +89,7 @@ internal sealed class PlayStationSessionCrypto
 
         for (var offset = 0; offset < input.Length; offset += 16)
         {
-            Array.Clear(keyStream);
+            Array.Clear(keyStream, 0, keyStream.Length);
             encryptor.TransformBlock(chain, 0, 16, keyStream, 0);
             var count = Math.Min(16, input.Length - offset);
             for (var i = 0; i < count; i++)

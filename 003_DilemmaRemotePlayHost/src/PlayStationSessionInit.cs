@@ -56,7 +56,7 @@ internal static class PlayStationSessionInit
             throw new InvalidOperationException($"Could not connect to the PS5 Remote Play session endpoint on TCP {RemotePlayPort}: {ex.Message}", ex);
         }
 
-        await using var stream = tcp.GetStream();
+        using var stream = tcp.GetStream();
         var requestBytes = Encoding.ASCII.GetBytes(request);
         using (var ioTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
         {

@@ -29,7 +29,7 @@ internal static class RegistrationPinPrompt
     [DllImport("user32.dll")]
     private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
 
-    public static Task<string> GetPinAsync(string hostName, CancellationToken ct)
+    public static Task<string> GetPinAsync(string hostName, CancellationToken ct = default)
     {
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var thread = new Thread(() => RunPrompt(hostName, tcs, ct))

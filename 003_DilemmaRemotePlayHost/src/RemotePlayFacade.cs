@@ -221,7 +221,7 @@ public sealed partial class RemotePlayFacade : IAsyncDisposable, IDisposable
     }
 
     private void RaiseStatus(string code, string message) => StatusChanged?.Invoke(this, new RemotePlayCoreStatus(code, message));
-    private void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed, this);
+    private void ThrowIfDisposed() { if (_disposed) throw new ObjectDisposedException(GetType().FullName); }
 
     public void Dispose()
     {

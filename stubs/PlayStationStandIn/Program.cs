@@ -1,0 +1,28 @@
+// PlayStation stand-in: NOT a real console or PSN. It plays a PS5 on this machine (Remote Play TCP 9295
+// and UDP 9296 on --bind, 127.0.0.1 by default) and PSN's web services on --psn-port, so the host's
+// registration, sign-in and session code can run where no console or PSN can be reached. It prints
+// what a user would read off the console (the Link Device PIN) and what it receives.
+using System.Net;
+using DilemmaRemotePlayHost;
+
+namespace PlayStationStandIn;
+
+internal static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        var options = CommandLine.Parse(args);
+        var address = IPAddress.Parse(options.TryGetValue("bind", out var bind) && bind != null ? bind : "127.0.0.1");
+        var psnPort = options.TryGetValue("psn-port", out var port) && port != null ? int.Parse(port) : 9300;
+        using var lifetime = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, eventArgs) =>
+        {
+            eventArgs.Cancel = true;
+            lifetime.Cancel();
+        };
+        var console = new StandInConsole(address, psnPort, Console.Out);
+        try { await console.RunAsync(lifetime.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { }
+        return 0;
+    }
+}

@@ -1,0 +1,7 @@
+// Part of the PlayStation stand-in (see Program.cs): not a real console or PSN.
+namespace PlayStationStandIn;
+
+internal sealed partial class StandInConsole
+{
+    private Task RunRemotePlayAsync(CancellationToken ct) => Task.CompletedTask;
+}
