@@ -13,7 +13,7 @@ namespace DilemmaRemotePlayHost;
 internal static class PsnRedirectPrompt
 {
     // The redirect URL we are waiting for must start with this prefix and carry a "code=" parameter.
-    private const string RedirectPrefix = "https://remoteplay.dl.playstation.net/remoteplay/redirect";
+    internal const string RedirectPrefix = "https://remoteplay.dl.playstation.net/remoteplay/redirect";
 
     private static readonly Color BgColor = ColorTranslator.FromHtml("#0C0F13");
     private static readonly Color SidebarColor = ColorTranslator.FromHtml("#10141A");
