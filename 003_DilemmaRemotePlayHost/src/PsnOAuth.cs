@@ -162,7 +162,7 @@ internal static class PsnOAuth
     }
 
     /// <summary>Sends one request and returns PSN's JSON answer; PSN's error answers throw with PSN's message.</summary>
-    private static async Task<JsonElement> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    internal static async Task<JsonElement> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -193,7 +193,7 @@ internal static class PsnOAuth
         return answer;
     }
 
-    private static string Endpoint(string address)
+    internal static string Endpoint(string address)
     {
         // Read at every call, not cached, so a setting made after start-up still takes effect.
         var baseUrl = Environment.GetEnvironmentVariable(BaseUrlVariable);
@@ -214,7 +214,7 @@ internal static class PsnOAuth
         }
     }
 
-    private static string? Text(JsonElement json, string name) =>
+    internal static string? Text(JsonElement json, string name) =>
         json.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.String or JsonValueKind.Number
             ? value.ToString()
             : null;

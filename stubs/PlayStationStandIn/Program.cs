@@ -21,6 +21,8 @@ internal static class Program
             lifetime.Cancel();
         };
         var console = new StandInConsole(address, psnPort, Console.Out);
+        // The console's host id, which PSN's link service knows it by (StandInConsole.DefaultHostId when not given).
+        if (options.TryGetValue("host-id", out var hostId) && !string.IsNullOrWhiteSpace(hostId)) console.HostId = hostId!.Trim();
         try { await console.RunAsync(lifetime.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         return 0;

@@ -42,7 +42,7 @@ internal sealed partial class StandInConsole
         listener.Prefixes.Add($"http://{Address}:{PsnPort}/");
         listener.Start();
         using var stop = ct.Register(listener.Close);
-        Log($"PSN: sign-in service on http://{Address}:{PsnPort}/ (host setting {PsnOAuth.BaseUrlVariable}=http://{Address}:{PsnPort})");
+        Log($"PSN: sign-in service on http://{Address}:{PsnPort}/ (host setting {PsnOAuth.BaseUrlVariable}=http://{Address}:{PsnPort}); Remote Play link for console host id {HostId}");
         while (true)
         {
             HttpListenerContext context;
@@ -80,6 +80,8 @@ internal sealed partial class StandInConsole
                     ? PsnToken(PsnOAuth.ParseQuery(form), request.Headers["Authorization"])
                 : path == new Uri(PsnOAuth.AccountAddress).AbsolutePath && request.HttpMethod == "GET"
                     ? PsnAccount(request.Headers["Authorization"])
+                : path == new Uri(PlayStationAutomaticRegistration.LinkAddress).AbsolutePath && form != null
+                    ? PsnLink(PsnOAuth.ParseQuery(form), request.Headers["Authorization"])
                 : PsnError(404, "not_found", "No such PSN service.");
             response.StatusCode = status;
             if (location != null)
