@@ -24,10 +24,10 @@ internal sealed partial class StandInConsole
     public IPAddress Address { get; }
     public int PsnPort { get; }
 
-    /// <summary>RP-Key (Morning, 16 bytes) of each registration this console issued, by registration key hex.</summary>
+    /// <summary>RP-Key (Morning, 16 bytes) of each registration this console issued, by registration key hex as session-init sends it.</summary>
     public ConcurrentDictionary<string, byte[]> IssuedRegistrations { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The registration key hex, nonce and RP-Key of the newest accepted session-init.</summary>
+    /// <summary>The registration key hex (all 16 bytes, as the host holds it), nonce and RP-Key of the newest accepted session-init.</summary>
     public (string RegistKeyHex, byte[] Nonce, byte[] Morning)? PendingSession { get; set; }
 
     public Task RunAsync(CancellationToken ct) =>
