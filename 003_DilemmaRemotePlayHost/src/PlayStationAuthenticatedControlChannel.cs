@@ -218,7 +218,7 @@ internal sealed class PlayStationAuthenticatedControlChannel : IAsyncDisposable
         return true;
     }
 
-    private async Task SendControlMessageAsync(ushort messageType, ReadOnlyMemory<byte> plaintextPayload, CancellationToken ct)
+    internal async Task SendControlMessageAsync(ushort messageType, ReadOnlyMemory<byte> plaintextPayload, CancellationToken ct)
     {
         ThrowIfDisposed();
         // The lock keeps counter assignment and the socket write in one step, so frames go out in
