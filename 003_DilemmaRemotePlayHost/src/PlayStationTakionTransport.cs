@@ -31,11 +31,14 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly List<PlayStationButtonChange> _buttonHistory = new();
     private PlayStationGkCrypt? _gkCrypt;
-    // The console's audio format from STREAMINFO, and the audio output and microphone the session
-    // asked for: recorded here until audio playback and capture are wired to the stream.
+    // The console's audio format from STREAMINFO, which the audio output decodes.
     private PlayStationAudioFormat? _audioFormat;
-    private (bool Enabled, string? DeviceId, string? DeviceName) _audioOutputRequest;
-    private (bool Enabled, string? DeviceId, string? DeviceName) _microphoneInputRequest;
+    // Guards the output and the microphone: settings change them while the pump feeds the output.
+    private readonly object _audioLock = new();
+    private PlayStationAudioOutput? _audioOutput;
+    private string? _audioOutputDeviceId;
+    private PlayStationMicrophoneInput? _microphone;
+    private int _microphoneUnitIndex;
     private uint _lastButtons;
     private ushort _buttonChangeIndex;
     private long _lastHeardTicks;
@@ -104,7 +107,6 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
         ThrowIfDisposed();
         if (_gkCrypt is not null)
             throw new InvalidOperationException("The Takion stream has already been launched.");
-        _audioOutputRequest = (audioEnabled, audioDeviceId, audioDeviceName);
         var handshakeKey = RandomNumberGenerator.GetBytes(HandshakeKeyBytes);
         var keyExchange = new PlayStationTakionKeyExchange();
         var launchSpec = crypto.EncryptLaunchSpec(EncodeLaunchSpec(new PlayStationLaunchSpec(sessionId, audioEnabled, _mtu, handshakeKey)));
@@ -134,6 +136,8 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
             throw new TimeoutException(bang is null
                 ? "The PS5 did not answer BIG with BANG on the Takion stream."
                 : "The PS5 sent BANG but no STREAMINFO on the Takion stream.");
+        // The output needs STREAMINFO's format; a device that cannot open ends the launch here.
+        ConfigureAudioOutput(audioEnabled, audioDeviceId, audioDeviceName);
 
         var announce = _gkCrypt!.Seal(ControllerOpen, RemoteTag, []);
         var announced = await RepeatUntilAnsweredAsync(announce, async packet =>
@@ -150,11 +154,49 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
         return bang!.ServerVersion;
     }
 
-    public void ConfigureAudioOutput(bool enabled, string? deviceId, string? deviceName) =>
-        _audioOutputRequest = (enabled, deviceId, deviceName);
+    /// <summary>
+    /// Plays the console's audio on the device, or stops it. The device already playing keeps
+    /// playing, so a settings change elsewhere causes no gap; another device replaces it.
+    /// </summary>
+    public void ConfigureAudioOutput(bool enabled, string? deviceId, string? deviceName)
+    {
+        ThrowIfNotLaunched();
+        lock (_audioLock)
+        {
+            if (enabled && _audioOutput is not null && _audioOutputDeviceId == deviceId)
+                return;
+            _audioOutput?.Dispose();
+            _audioOutput = null;
+            if (enabled)
+                _audioOutput = new PlayStationAudioOutput(_audioFormat!.Value, deviceId ?? "default", deviceName!);
+            _audioOutputDeviceId = deviceId;
+        }
+    }
 
-    public void ConfigureMicrophoneInput(bool enabled, string? deviceId, string? deviceName) =>
-        _microphoneInputRequest = (enabled, deviceId, deviceName);
+    /// <summary>
+    /// Captures the input device and sends each 40-byte Opus unit to the console, or stops. Capture
+    /// starts afresh on every call so a device change takes effect.
+    /// </summary>
+    public void ConfigureMicrophoneInput(bool enabled, string? deviceId, string? deviceName)
+    {
+        ThrowIfNotLaunched();
+        lock (_audioLock)
+        {
+            _microphone?.Dispose();
+            _microphone = null;
+            if (!enabled)
+                return;
+            var microphone = new PlayStationMicrophoneInput(deviceId ?? "default", deviceName!, SendMicrophoneUnitAsync);
+            try { microphone.Start(); }
+            catch { microphone.Dispose(); throw; }
+            _microphone = microphone;
+        }
+    }
+
+    // Units are numbered across capture restarts, so the console sees one running index.
+    private Task SendMicrophoneUnitAsync(byte[] unit, CancellationToken ct) =>
+        SendAsync(_gkCrypt!.Seal(MicrophoneInput, RemoteTag,
+            EncodeMicrophoneUnit(unchecked((ushort)Interlocked.Increment(ref _microphoneUnitIndex)), unit)), ct);
 
     /// <summary>
     /// Reads the console's packets until cancelled; a DISCONNECT or an unreachable console ends it
@@ -178,6 +220,13 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
                 continue;
             if (Open(received.Buffer, out var type, out _) is not { } body)
                 continue;
+            // SubmitPacket drops what it cannot use; without an output the audio is not wanted.
+            if (type == AudioOutput && TryDecodeAudioPacket(body, out var audio))
+            {
+                lock (_audioLock)
+                    _audioOutput?.SubmitPacket(audio!.FrameIndex, audio.UnitsInFrameTotal, audio.UnitsInFrameFec, audio.IsHaptics, audio.Payload);
+                continue;
+            }
             // Acknowledgements of heartbeats need no handling beyond the Touch in Open.
             if (type == Disconnect)
                 throw new InvalidOperationException("The PS5 ended the Remote Play stream: " + Encoding.UTF8.GetString(body));
@@ -328,6 +377,13 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
     {
         if (_disposed)
             return;
+        lock (_audioLock)
+        {
+            _microphone?.Dispose();
+            _audioOutput?.Dispose();
+            _microphone = null;
+            _audioOutput = null;
+        }
         // The console is told the stream ended, so it need not wait for the heartbeats to stop.
         if (_gkCrypt is not null)
             try { await SendAsync(_gkCrypt.Seal(Disconnect, RemoteTag, Encoding.UTF8.GetBytes("The host ended the session.")), CancellationToken.None).ConfigureAwait(false); }

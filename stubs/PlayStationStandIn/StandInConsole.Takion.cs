@@ -36,6 +36,8 @@ internal sealed partial class StandInConsole
         // Sent again, unchanged, when BIG is repeated because one of them was lost.
         public byte[][] LaunchAnswers { get; set; } = [];
         public bool ControllerOpen { get; set; }
+        public bool AudioEnabled { get; set; }
+        public DateTime LastHeartbeat { get; set; }
         public ushort LastButtonChange { get; set; }
     }
 
@@ -182,11 +184,17 @@ internal sealed partial class StandInConsole
                 break;
             case ControllerOpen:
                 if (!stream.ControllerOpen)
+                {
                     Log("takion: controller channel announced.");
+                    stream.LastHeartbeat = DateTime.UtcNow;
+                    if (stream.AudioEnabled)
+                        _ = SendToneAsync(udp, from, stream);
+                }
                 stream.ControllerOpen = true;
                 await SendAsync(udp, from, stream.Crypt.Seal(Ack, stream.HostTag, EncodeAck(type, sequence))).ConfigureAwait(false);
                 break;
             case Heartbeat:
+                stream.LastHeartbeat = DateTime.UtcNow;
                 await SendAsync(udp, from, stream.Crypt.Seal(Ack, stream.HostTag, EncodeAck(type, sequence))).ConfigureAwait(false);
                 break;
             case ControllerState when stream.ControllerOpen:
@@ -199,6 +207,9 @@ internal sealed partial class StandInConsole
                 }
                 Log($"controller: buttons 0x{state.Buttons:X8}, left stick ({state.LeftX}, {state.LeftY}), " +
                     $"right stick ({state.RightX}, {state.RightY}), L2 {state.L2}, R2 {state.R2}.");
+                break;
+            case MicrophoneInput when TryDecodeMicrophoneUnit(body, out var unitIndex, out var unit):
+                OnMicrophoneUnit(unitIndex, unit);
                 break;
             case Disconnect:
                 _takionSessions.TryRemove(from, out _);
@@ -219,6 +230,7 @@ internal sealed partial class StandInConsole
         if (!IsValidSignature(spec.HandshakeKey, hostKey, hostSignature))
             throw new InvalidOperationException("BIG's ECDH key signature does not match.");
         var keyExchange = new PlayStationTakionKeyExchange();
+        stream.AudioEnabled = spec.AudioEnabled;
         stream.Crypt = PlayStationGkCrypt.Create(keyExchange.DeriveSharedSecret(hostKey), spec.HandshakeKey, consoleSide: true);
         Log($"takion: BIG accepted (audio {(spec.AudioEnabled ? "on" : "off")}, MTU {spec.Mtu}); BANG and STREAMINFO sent.");
         var bang = new PlayStationBangResult(TakionServerVersion, keyExchange.PublicKey,

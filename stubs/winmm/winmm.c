@@ -13,7 +13,9 @@
  * refills NumberOfBuffers buffers of DesiredLatency / NumberOfBuffers each per timeout: the file
  * grows at the rate a real device would play.
  *
- * Capture (waveIn) is not offered: WaveInEvent only hands buffers back when the event is signalled.
+ * Capture is not offered: WaveInEvent only hands recorded buffers back when that event is
+ * signalled. waveIn answers as on a machine without a microphone, so capture fails with a plain
+ * "NoDriver calling waveInOpen" and is left to a real input device.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -23,6 +25,7 @@ typedef uint32_t MMRESULT;
 #define MMSYSERR_NOERROR 0
 #define MMSYSERR_BADDEVICEID 2
 #define MMSYSERR_INVALHANDLE 5
+#define MMSYSERR_NODRIVER 6
 #define MMSYSERR_NOMEM 7
 #define MMSYSERR_INVALPARAM 11
 #define WAVERR_BADFORMAT 32
@@ -146,4 +149,30 @@ MMRESULT waveOutClose(Device *hwo)
         fclose(hwo->file);
     free(hwo);
     return MMSYSERR_NOERROR;
+}
+
+/* WaveInEvent resets and closes its device before opening it and again when disposed. */
+MMRESULT waveInOpen(void **phwi, uintptr_t deviceId, const WAVEFORMATEX *format,
+                    uintptr_t callback, uintptr_t instance, uint32_t flags)
+{
+    (void)deviceId;
+    (void)format;
+    (void)callback;
+    (void)instance;
+    (void)flags;
+    if (phwi != NULL)
+        *phwi = NULL;
+    return MMSYSERR_NODRIVER;
+}
+
+MMRESULT waveInReset(void *hwi)
+{
+    (void)hwi;
+    return MMSYSERR_INVALHANDLE;
+}
+
+MMRESULT waveInClose(void *hwi)
+{
+    (void)hwi;
+    return MMSYSERR_INVALHANDLE;
 }

@@ -1,7 +1,15 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Concentus.Enums;
 using Concentus.Structs;
 using DilemmaAudio;
 using NAudio.Wave;
+using PlayStationStandIn;
+using Polyfills;
 using Xunit;
 
 namespace DilemmaRemotePlayHost.Tests;
@@ -138,5 +146,108 @@ public class AudioTests
         Assert.Equal(Samples(250, -1000, 8192), ReadWith(0.25f));
         Assert.Equal(Samples(1000, -4000, short.MaxValue), ReadWith(5f));
         Assert.Equal(Samples(0, 0, 0), ReadWith(-1f));
+    }
+
+    [Fact]
+    public async Task Serve_PlaysTheConsolesToneOnThePcmBus()
+    {
+        var pcm = new List<byte[]>();
+        var (console, output) = await ServeWithAudioAsync("127.0.7.1", pcm, _ => Until(() => Count(pcm) >= 60));
+
+        Assert.Contains("audio-output-ok", output);
+        // Rising zero crossings of the left channel over half a second, after the start.
+        var left = pcm.Skip(10).Take(50).SelectMany(block => Enumerable.Range(0, block.Length / 4).Select(i => BitConverter.ToInt16(block, i * 4))).ToArray();
+        var crossings = Enumerable.Range(1, left.Length - 1).Count(i => left[i - 1] < 0 && left[i] >= 0);
+        Assert.InRange(crossings / (left.Length / 48_000.0), console.ToneFrequency * 0.95, console.ToneFrequency * 1.05);
+    }
+
+    [Fact]
+    public async Task Serve_LiveSettingsLineTurnsAudioOff()
+    {
+        var pcm = new List<byte[]>();
+        var (_, output) = await ServeWithAudioAsync("127.0.7.2", pcm, async stdin =>
+        {
+            Assert.True(await Until(() => Count(pcm) > 0));
+            stdin.Add("{\"type\":\"video-settings\"}");
+            stdin.Add("{\"type\":");
+            stdin.Add("{\"type\":\"audio-settings\",\"audio_enabled\":false}");
+            // Stopped: no new block between two looks 300 ms apart.
+            var last = -1;
+            Assert.True(await Until(() => last == (last = Count(pcm)), 300));
+        });
+
+        // The unknown type is skipped: one error (the broken line), one applied (audio off).
+        Assert.Single(Regex.Matches(output, "audio-settings-error"));
+        Assert.Single(Regex.Matches(output, "audio-settings-applied"));
+        Assert.Contains("\"audio\":false", output);
+    }
+
+    private static int Count(List<byte[]> pcm) { lock (pcm) return pcm.Count; }
+
+    private static async Task<bool> Until(Func<bool> condition, int intervalMilliseconds = 20)
+    {
+        for (var waited = 0; waited < 8000; waited += intervalMilliseconds)
+        {
+            if (condition()) return true;
+            await Task.Delay(intervalMilliseconds);
+        }
+        return false;
+    }
+
+    // serve --audio against a stand-in console on its own address, collecting the bus's PCM and
+    // feeding stdin line by line while during runs.
+    private static async Task<(StandInConsole Console, string Output)> ServeWithAudioAsync(
+        string address, List<byte[]> pcm, Func<BlockingCollection<string?>, Task> during)
+    {
+        var log = new StringWriter();
+        var console = new StandInConsole(IPAddress.Parse(address), 9300, log);
+        // No zero byte: session-init sends the key only up to its first one.
+        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray());
+        var morning = RandomNumberGenerator.GetBytes(16);
+        console.IssuedRegistrations[registKey] = morning;
+        var credentials = HostRun.TempFile("c.json");
+        CredentialStore.UpsertAccount(credentials, new RemotePlayAccount
+        {
+            Id = "42", PsnAccountId = "KgAAAAAAAAA=", AccessToken = "token", AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddHours(1)
+        });
+        CredentialStore.UpsertRegistration(credentials, new RemotePlayRegistration
+        {
+            HostId = "H", AccountId = "42", RegistKey = registKey, Morning = Convert.ToHexString(morning),
+            Ps5Mac = "00:11:22:33:44:55", RpKeyType = "1"
+        });
+        void OnAudio(byte[] block, long ticks, int rate, int channels) { lock (pcm) pcm.Add(block); }
+        RemotePlayPcmBus.AudioDecoded += OnAudio;
+        using var stop = new CancellationTokenSource();
+        var consoleRun = console.RunAsync(stop.Token);
+        using var parent = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
+        var stdin = new LineFeed();
+        var consoleIn = Console.In;
+        Console.SetIn(stdin);
+        try
+        {
+            var serve = HostRun.RunAsync("serve", "--credentials", credentials, "--host", address, "--host-id", "H",
+                "--account-id", "42", "--controller-port", "29762", "--parent-pid", parent.Id.ToString(), "--audio");
+            var checks = during(stdin.Lines);
+            var first = await Task.WhenAny(serve, checks);
+            parent.Kill();
+            var (_, output) = await serve.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(first == checks, output + log);
+            await checks;
+            return (console, output + log);
+        }
+        finally
+        {
+            RemotePlayPcmBus.AudioDecoded -= OnAudio;
+            stdin.Lines.Add(null);
+            Console.SetIn(consoleIn);
+            stop.Cancel();
+            try { await consoleRun; } catch (OperationCanceledException) { }
+        }
+    }
+
+    private sealed class LineFeed : TextReader
+    {
+        public BlockingCollection<string?> Lines { get; } = new();
+        public override string? ReadLine() => Lines.Take();
     }
 }
