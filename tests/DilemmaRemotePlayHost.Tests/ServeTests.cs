@@ -16,7 +16,7 @@ public class ServeTests
     {
         var log = new StringWriter();
         var console = new StandInConsole(IPAddress.Parse("127.0.6.3"), 9300, log);
-        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray()).ToLowerInvariant();
         var morning = RandomNumberGenerator.GetBytes(16);
         // A registration as register-pin would have stored it.
         console.IssuedRegistrations[registKey] = morning;
