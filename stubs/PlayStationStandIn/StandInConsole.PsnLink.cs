@@ -1,8 +1,8 @@
 // Part of the PlayStation stand-in (see Program.cs): not a real console or PSN. This part plays PSN's
 // Remote Play link service (PlayStationAutomaticRegistration.LinkAddress): for the bearer of a token
 // the stand-in's PSN issued and the console it plays (HostId, --host-id) it issues a fresh one-time
-// pairing code that the console part accepts once in place of its Link Device PIN; for any other
-// console it answers that automatic registration is unavailable.
+// pairing code that the console part (AcceptedPairingCodes) accepts once in place of its Link Device
+// PIN; for any other console it answers that automatic registration is unavailable.
 using System.Collections.Concurrent;
 using DilemmaRemotePlayHost;
 
@@ -47,5 +47,17 @@ internal sealed partial class StandInConsole
         _psnPairingCodes[code] = DateTimeOffset.UtcNow.AddSeconds(PsnPairingCodeLifetimeSeconds);
         Log($"PSN: linked a client of {PsnOnlineId} to console {HostId}; one-time pairing code {code}");
         return (200, new { link = "issued", pairing_code = code, expires_in = PsnPairingCodeLifetimeSeconds }, null);
+    }
+
+    /// <summary>The one-time pairing codes PSN issued for this console that have not expired.</summary>
+    private IEnumerable<string> LivePsnPairingCodes() =>
+        _psnPairingCodes.Where(entry => entry.Value > DateTimeOffset.UtcNow).Select(entry => entry.Key).ToList();
+
+    /// <summary>Takes a one-time code out of use; false when another registration spent it first or it expired.</summary>
+    private bool SpendPsnPairingCode(string code)
+    {
+        var spent = _psnPairingCodes.TryRemove(code, out var expiresAt) && expiresAt > DateTimeOffset.UtcNow;
+        Log(spent ? $"PSN pairing code {code} accepted in place of the Link Device PIN and spent" : $"PSN pairing code {code} was already spent or expired");
+        return spent;
     }
 }

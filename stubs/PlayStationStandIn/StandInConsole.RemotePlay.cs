@@ -58,13 +58,14 @@ internal sealed partial class StandInConsole
     }
 
     /// <summary>
-    /// The codes a registration may be keyed with. Only the Link Device PIN for now; codes that
-    /// PSN's automatic registration hands out belong here too, as the console accepts them in place
-    /// of the PIN.
+    /// The codes a registration may be keyed with: the Link Device PIN, and the one-time codes PSN's
+    /// automatic registration handed out (StandInConsole.PsnLink.cs), which the console accepts in
+    /// place of the PIN.
     /// </summary>
     private IEnumerable<string> AcceptedPairingCodes()
     {
         yield return LinkDevicePin;
+        foreach (var code in LivePsnPairingCodes()) yield return code;
     }
 
     private async Task ServeRemotePlayClientAsync(TcpClient client, CancellationToken ct)
@@ -127,6 +128,9 @@ internal sealed partial class StandInConsole
         {
             var request = PlayStationRegistration.ReadRequest(headers, body, code);
             if (request == null)
+                continue;
+            // A PSN code opens one registration only.
+            if (code != LinkDevicePin && !SpendPsnPairingCode(code))
                 continue;
 
             // The key has no 00 byte, so the hex the host sends in session-init (its bytes up to the
