@@ -101,9 +101,6 @@ public sealed partial class RemotePlayFacade : IAsyncDisposable, IDisposable
         }
         catch (Exception ex) when (ex is AutomaticRegistrationUnavailableException or AutomaticRegistrationFailedException)
         {
-            // The deadline also ends on the caller's own cancel, which the automatic attempt reports
-            // as its time-out; that cancel ends here rather than in a PIN prompt.
-            ct.ThrowIfCancellationRequested();
             method = "pin"; automaticFailure = ex.Message;
             string pin;
             try { pin = await RegistrationPinPrompt.GetPinAsync(hostName, ct).ConfigureAwait(false); }
