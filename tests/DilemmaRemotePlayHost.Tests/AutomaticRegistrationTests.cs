@@ -5,7 +5,6 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Windows.Forms;
 using PlayStationStandIn;
 using Polyfills;
 using Xunit;
@@ -59,7 +58,7 @@ public sealed class AutomaticRegistrationTests : IDisposable
 
         var run = HostRun.RunAsync("register-auto", "--credentials", _credentials, "--host", Host,
             "--host-id", "ps5-other", "--account-id", account.Id);
-        await TypePinAsync(_console.LinkDevicePin);
+        await HostRun.AnswerDialogAsync(_console.LinkDevicePin, "Register");
         var (code, output) = await run.WaitAsync(TimeSpan.FromSeconds(20));
 
         Assert.True(code == 0, output);
@@ -112,10 +111,7 @@ public sealed class AutomaticRegistrationTests : IDisposable
     // Signs the stand-in's account in through its PSN's authorize and token endpoints and stores it.
     private async Task<RemotePlayAccount> SignInAsync()
     {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var redirect = await http.GetAsync(Psn + new Uri(PsnOAuth.AuthorizeAddress).AbsolutePath +
-            "?response_type=code&client_id=" + PsnOAuth.ClientId + "&redirect_uri=" + Uri.EscapeDataString(PsnRedirectPrompt.RedirectPrefix));
-        var form = PsnOAuth.ParseQuery(redirect.Headers.Location!.Query.TrimStart('?'));
+        var form = PsnOAuth.ParseQuery(new Uri(await HostRun.RedirectWithCodeAsync(Psn)).Query.TrimStart('?'));
         form["grant_type"] = "authorization_code";
         form["redirect_uri"] = PsnRedirectPrompt.RedirectPrefix;
         using var request = new HttpRequestMessage(HttpMethod.Post, Psn + new Uri(PsnOAuth.TokenAddress).AbsolutePath) { Content = new FormUrlEncodedContent(form) };
@@ -127,27 +123,4 @@ public sealed class AutomaticRegistrationTests : IDisposable
         CredentialStore.UpsertAccount(_credentials, account);
         return account;
     }
-
-    // Types the digits into the PIN dialog and presses Register, on the dialog's own thread.
-    private static async Task TypePinAsync(string pin)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(50))
-        {
-            var form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-            if (form is { IsHandleCreated: true, Visible: true })
-            {
-                form.Invoke(new Action(() =>
-                {
-                    Descendants(form).OfType<TextBox>().Single().Text = pin;
-                    Descendants(form).OfType<Button>().Single(b => b.Text == "Register").PerformClick();
-                }));
-                return;
-            }
-
-            Assert.True(DateTime.UtcNow < deadline, "The PIN dialog did not open.");
-        }
-    }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 }

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net.Http;
+using System.Windows.Forms;
+using Xunit;
 
 namespace DilemmaRemotePlayHost.Tests;
 
@@ -28,4 +31,36 @@ internal static class HostRun
 
     public static string TempFile(string name) =>
         Path.Combine(Path.GetTempPath(), "dilemma-tests-" + Guid.NewGuid().ToString("N"), name);
+
+    /// <summary>A redirect URL carrying a fresh code from the stand-in PSN's authorize endpoint.</summary>
+    public static async Task<string> RedirectWithCodeAsync(string psnBase)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var answer = await http.GetAsync(psnBase + new Uri(PsnOAuth.AuthorizeAddress).AbsolutePath +
+            "?response_type=code&client_id=" + PsnOAuth.ClientId + "&redirect_uri=" + Uri.EscapeDataString(PsnRedirectPrompt.RedirectPrefix));
+        return answer.Headers.Location!.ToString();
+    }
+
+    /// <summary>Types the text into the open dialog's box and presses its button, on the dialog's own thread.</summary>
+    public static async Task AnswerDialogAsync(string text, string button)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(50))
+        {
+            var form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+            if (form is { IsHandleCreated: true, Visible: true })
+            {
+                form.Invoke(new Action(() =>
+                {
+                    Descendants(form).OfType<TextBox>().Single().Text = text;
+                    Descendants(form).OfType<Button>().Single(b => b.Text == button).PerformClick();
+                }));
+                return;
+            }
+
+            Assert.True(DateTime.UtcNow < deadline, "The dialog did not open.");
+        }
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 }

@@ -2,7 +2,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
-using System.Windows.Forms;
 using PlayStationStandIn;
 using Polyfills;
 using Xunit;
@@ -37,7 +36,7 @@ public sealed class PsnOAuthTests : IDisposable
     [Fact]
     public async Task AccountLogin_PrintsAndStoresTheAccountPsnSignedIn()
     {
-        var (exit, output, _) = await RunAccountLoginAsync(await RedirectWithCodeAsync());
+        var (exit, output, _) = await RunAccountLoginAsync(await HostRun.RedirectWithCodeAsync(PsnBase));
 
         Assert.Equal(0, exit);
         var printed = JsonDocument.Parse(output).RootElement;
@@ -63,7 +62,7 @@ public sealed class PsnOAuthTests : IDisposable
     public async Task RefreshIfNeeded_RenewsAnExpiredTokenAndKeepsAValidOne()
     {
         var login = PsnOAuth.LoginAsync();
-        await AnswerSignInWindowAsync(await RedirectWithCodeAsync());
+        await HostRun.AnswerDialogAsync(await HostRun.RedirectWithCodeAsync(PsnBase), "Complete Sign In");
         var account = await login.WaitAsync(TimeSpan.FromSeconds(20));
 
         var refreshed = await PsnOAuth.RefreshIfNeededAsync(account with { AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) });
@@ -100,7 +99,7 @@ public sealed class PsnOAuthTests : IDisposable
         try
         {
             var main = Program.Main(new[] { "account-login", "--credentials", _credentials });
-            await AnswerSignInWindowAsync(redirectUrl);
+            await HostRun.AnswerDialogAsync(redirectUrl, "Complete Sign In");
             return (await main.WaitAsync(TimeSpan.FromSeconds(20)), output.ToString(), error.ToString());
         }
         finally
@@ -109,37 +108,4 @@ public sealed class PsnOAuthTests : IDisposable
             Console.SetError(savedError);
         }
     }
-
-    private static async Task<string> RedirectWithCodeAsync()
-    {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var answer = await http.GetAsync(PsnBase + new Uri(PsnOAuth.AuthorizeAddress).AbsolutePath +
-            "?response_type=code&client_id=" + PsnOAuth.ClientId + "&redirect_uri=" + Uri.EscapeDataString(PsnRedirectPrompt.RedirectPrefix));
-        return answer.Headers.Location!.ToString();
-    }
-
-    // Pastes the URL into the sign-in window's box and clicks its button, on the window's own thread.
-    private static async Task AnswerSignInWindowAsync(string redirectUrl)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            var form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-            if (form is { IsHandleCreated: true, Visible: true })
-            {
-                form.Invoke(new Action(() =>
-                {
-                    Descendants(form).OfType<TextBox>().Single().Text = redirectUrl;
-                    Descendants(form).OfType<Button>().Single(b => b.Text == "Complete Sign In").PerformClick();
-                }));
-                return;
-            }
-
-            Assert.True(DateTime.UtcNow < deadline, "The sign-in window did not open.");
-            await Task.Delay(50);
-        }
-    }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 }
