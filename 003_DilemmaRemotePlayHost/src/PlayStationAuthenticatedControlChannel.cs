@@ -178,7 +178,7 @@ internal sealed class PlayStationAuthenticatedControlChannel : IAsyncDisposable
             }
 
             byte[] buffer = new byte[1024];
-            int read = await _stream.ReadAsync(buffer, ct).ConfigureAwait(false);
+            int read = await _stream.ReadAsync(buffer, ct).AsTask().WaitAsync(ct).ConfigureAwait(false);
             if (read == 0)
                 throw new InvalidOperationException("The PS5 closed the Remote Play control channel.");
             _receiveBuffer.AddRange(buffer.AsSpan(0, read).ToArray());
