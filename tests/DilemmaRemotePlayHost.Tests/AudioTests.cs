@@ -201,20 +201,7 @@ public class AudioTests
     {
         var log = new StringWriter();
         var console = new StandInConsole(IPAddress.Parse(address), 9300, log);
-        // No zero byte: session-init sends the key only up to its first one.
-        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray());
-        var morning = RandomNumberGenerator.GetBytes(16);
-        console.IssuedRegistrations[registKey] = morning;
-        var credentials = HostRun.TempFile("c.json");
-        CredentialStore.UpsertAccount(credentials, new RemotePlayAccount
-        {
-            Id = "42", PsnAccountId = "KgAAAAAAAAA=", AccessToken = "token", AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddHours(1)
-        });
-        CredentialStore.UpsertRegistration(credentials, new RemotePlayRegistration
-        {
-            HostId = "H", AccountId = "42", RegistKey = registKey, Morning = Convert.ToHexString(morning),
-            Ps5Mac = "00:11:22:33:44:55", RpKeyType = "1"
-        });
+        var credentials = HostRun.RegisterWith(console);
         void OnAudio(byte[] block, long ticks, int rate, int channels) { lock (pcm) pcm.Add(block); }
         RemotePlayPcmBus.AudioDecoded += OnAudio;
         using var stop = new CancellationTokenSource();

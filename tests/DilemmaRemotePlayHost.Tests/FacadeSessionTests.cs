@@ -74,24 +74,10 @@ public class FacadeSessionTests
         }
     }
 
-    // A registration as register-pin would have stored it, with a token that needs no refresh.
-    // Session-init sends the key up to its first zero byte, so this one has none.
     private async Task<(Task ConsoleRun, RemotePlayFacade Facade)> ConnectAsync(string address, int controllerPort, CancellationTokenSource stop)
     {
         var console = new StandInConsole(IPAddress.Parse(address), 9300, _log);
-        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray()).ToLowerInvariant();
-        var morning = RandomNumberGenerator.GetBytes(16);
-        console.IssuedRegistrations[registKey] = morning;
-        var credentials = HostRun.TempFile("c.json");
-        CredentialStore.UpsertAccount(credentials, new RemotePlayAccount
-        {
-            Id = "42", PsnAccountId = "KgAAAAAAAAA=", AccessToken = "token", AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddHours(1)
-        });
-        CredentialStore.UpsertRegistration(credentials, new RemotePlayRegistration
-        {
-            HostId = "H", AccountId = "42", RegistKey = registKey, Morning = Convert.ToHexString(morning),
-            Ps5Mac = "00:11:22:33:44:55", RpKeyType = "1"
-        });
+        var credentials = HostRun.RegisterWith(console);
         var consoleRun = console.RunAsync(stop.Token);
         var facade = new RemotePlayFacade(credentials);
         facade.StatusChanged += (_, status) =>

@@ -1,5 +1,7 @@
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
+using Polyfills;
 using System.Windows.Forms;
 using Xunit;
 
@@ -63,4 +65,27 @@ internal static class HostRun
 
     private static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    /// <summary>
+    /// Stores an account (with a token that needs no refresh) and a registration for host "H" and
+    /// account "42" as register-pin would, issued by the given stand-in console; returns the
+    /// credentials path. Session-init sends the key up to its first zero byte, so it has none.
+    /// </summary>
+    public static string RegisterWith(PlayStationStandIn.StandInConsole console)
+    {
+        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray()).ToLowerInvariant();
+        var morning = RandomNumberGenerator.GetBytes(16);
+        console.IssuedRegistrations[registKey] = morning;
+        var credentials = TempFile("c.json");
+        CredentialStore.UpsertAccount(credentials, new RemotePlayAccount
+        {
+            Id = "42", PsnAccountId = "KgAAAAAAAAA=", AccessToken = "token", AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddHours(1)
+        });
+        CredentialStore.UpsertRegistration(credentials, new RemotePlayRegistration
+        {
+            HostId = "H", AccountId = "42", RegistKey = registKey, Morning = Convert.ToHexString(morning),
+            Ps5Mac = "00:11:22:33:44:55", RpKeyType = "1"
+        });
+        return credentials;
+    }
 }

@@ -16,20 +16,7 @@ public class ServeTests
     {
         var log = new StringWriter();
         var console = new StandInConsole(IPAddress.Parse("127.0.6.3"), 9300, log);
-        var registKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(16).Select(b => (byte)(b | 1)).ToArray()).ToLowerInvariant();
-        var morning = RandomNumberGenerator.GetBytes(16);
-        // A registration as register-pin would have stored it.
-        console.IssuedRegistrations[registKey] = morning;
-        var credentials = HostRun.TempFile("c.json");
-        CredentialStore.UpsertAccount(credentials, new RemotePlayAccount
-        {
-            Id = "42", PsnAccountId = "KgAAAAAAAAA=", AccessToken = "token", AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddHours(1)
-        });
-        CredentialStore.UpsertRegistration(credentials, new RemotePlayRegistration
-        {
-            HostId = "H", AccountId = "42", RegistKey = registKey, Morning = Convert.ToHexString(morning),
-            Ps5Mac = "00:11:22:33:44:55", RpKeyType = "1"
-        });
+        var credentials = HostRun.RegisterWith(console);
         using var stop = new CancellationTokenSource();
         var consoleRun = console.RunAsync(stop.Token);
         using var parent = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
