@@ -25,11 +25,6 @@ internal static class PlayStationAutomaticRegistration
     public static async Task<RemotePlayRegistration> RegisterAsync(string host, string hostId, string hostName,
         RemotePlayAccount account, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(account.AccessToken))
-            throw new AutomaticRegistrationUnavailableException("The PlayStation account holds no PSN access token.");
-        if (string.IsNullOrWhiteSpace(hostId))
-            throw new AutomaticRegistrationUnavailableException("The PS5 has no host id PSN could link to.");
-
         string code;
         try
         {

@@ -23,7 +23,6 @@ internal static class PlayStationRegistration
     internal const string RegistrationPath = "/sie/ps5/rp/sess/rgst";
     private const string RpVersion = "1.0";
     private const int MaxHeaderBytes = 32 * 1024;
-    private const int MaxBodyBytes = 16 * 1024;
     private static readonly TimeSpan IoTimeout = TimeSpan.FromSeconds(5);
 
     // The request body is encrypted at counter 0 and the answer body at counter 1, so the two
@@ -44,10 +43,6 @@ internal static class PlayStationRegistration
             throw new InvalidOperationException("PS5 address is empty.");
         if (string.IsNullOrWhiteSpace(pin))
             throw new InvalidOperationException("The Link Device PIN is empty.");
-        // Checked before any network work: the console would only refuse the request later with a
-        // less telling reason.
-        if (!PlayStationProtocolPreflight.IsValidPsnAccountId(account.PsnAccountId))
-            throw new InvalidOperationException("The PSN Account-ID is invalid. Remote Play requires a Base64 value representing exactly 8 bytes.");
 
         var nonce = new byte[16];
         RandomNumberGenerator.Fill(nonce);
@@ -250,15 +245,6 @@ internal static class PlayStationRegistration
             : throw new InvalidOperationException($"{console} returned a registration answer without {name}.");
 
         var registKey = RemotePlayRegistrationValidator.NormalizeRegistKey(Field("PS5-RegistKey"));
-        var morning = Field("RP-Key");
-        if (morning.Length != 32 || !morning.All(Uri.IsHexDigit))
-            throw new InvalidOperationException($"{console} returned an invalid RP-Key in its registration answer.");
-        var mac = Field("PS5-Mac");
-        if (mac.Count(Uri.IsHexDigit) != 12 || mac.Any(c => !Uri.IsHexDigit(c) && c != ':' && c != '-'))
-            throw new InvalidOperationException($"{console} returned an invalid PS5-Mac in its registration answer.");
-        var keyType = Field("RP-KeyType");
-        if (!uint.TryParse(keyType, out var keyTypeValue))
-            throw new InvalidOperationException($"{console} returned an invalid RP-KeyType in its registration answer.");
 
         return new RemotePlayRegistration
         {
@@ -266,9 +252,9 @@ internal static class PlayStationRegistration
             AccountId = accountId,
             Target = "PS5_1",
             RegistKey = registKey,
-            Morning = morning.ToLowerInvariant(),
-            Ps5Mac = mac,
-            RpKeyType = keyTypeValue.ToString(),
+            Morning = Field("RP-Key").ToLowerInvariant(),
+            Ps5Mac = Field("PS5-Mac"),
+            RpKeyType = Field("RP-KeyType"),
         };
     }
 
@@ -329,12 +315,12 @@ internal static class PlayStationRegistration
         return (startLine, ParseFields(Encoding.ASCII.GetBytes(end < 0 ? string.Empty : text[(end + 2)..])));
     }
 
-    /// <summary>A missing Content-Length means no body; a bad or oversized one is refused.</summary>
+    /// <summary>A missing Content-Length means no body; a bad one is refused.</summary>
     internal static int ContentLength(IReadOnlyDictionary<string, string> headers)
     {
         if (!headers.TryGetValue("Content-Length", out var text))
             return 0;
-        if (!int.TryParse(text, out var length) || length < 0 || length > MaxBodyBytes)
+        if (!int.TryParse(text, out var length) || length < 0)
             throw new InvalidOperationException($"The Remote Play peer sent an invalid Content-Length ({text}).");
         return length;
     }

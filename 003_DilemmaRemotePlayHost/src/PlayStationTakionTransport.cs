@@ -36,7 +36,6 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
     // Guards the output and the microphone: settings change them while the pump feeds the output.
     private readonly object _audioLock = new();
     private PlayStationAudioOutput? _audioOutput;
-    private string? _audioOutputDeviceId;
     private PlayStationMicrophoneInput? _microphone;
     private int _microphoneUnitIndex;
     private uint _lastButtons;
@@ -105,8 +104,6 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
         string? audioDeviceId, string? audioDeviceName, CancellationToken ct)
     {
         ThrowIfDisposed();
-        if (_gkCrypt is not null)
-            throw new InvalidOperationException("The Takion stream has already been launched.");
         var handshakeKey = RandomNumberGenerator.GetBytes(HandshakeKeyBytes);
         var keyExchange = new PlayStationTakionKeyExchange();
         var launchSpec = crypto.EncryptLaunchSpec(EncodeLaunchSpec(new PlayStationLaunchSpec(sessionId, audioEnabled, _mtu, handshakeKey)));
@@ -155,21 +152,17 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
     }
 
     /// <summary>
-    /// Plays the console's audio on the device, or stops it. The device already playing keeps
-    /// playing, so a settings change elsewhere causes no gap; another device replaces it.
+    /// Plays the console's audio on the device, or stops it; a device already playing is replaced.
     /// </summary>
     public void ConfigureAudioOutput(bool enabled, string? deviceId, string? deviceName)
     {
         ThrowIfNotLaunched();
         lock (_audioLock)
         {
-            if (enabled && _audioOutput is not null && _audioOutputDeviceId == deviceId)
-                return;
             _audioOutput?.Dispose();
             _audioOutput = null;
             if (enabled)
                 _audioOutput = new PlayStationAudioOutput(_audioFormat!.Value, deviceId ?? "default", deviceName!);
-            _audioOutputDeviceId = deviceId;
         }
     }
 
@@ -322,8 +315,6 @@ internal sealed class PlayStationTakionTransport : IAsyncDisposable
 
     private async Task SendAsync(byte[] packet, CancellationToken ct)
     {
-        if (packet.Length > _mtu)
-            throw new InvalidOperationException($"A Takion packet of {packet.Length} bytes exceeds the stream's MTU of {_mtu}.");
         // The send itself takes no token: a cancelled UDP send may close the socket, and a send
         // does not block anyway.
         await _sendLock.WaitAsync(ct).ConfigureAwait(false);

@@ -14,9 +14,9 @@ internal static class Program
         var options = CommandLine.Parse(args);
         var address = IPAddress.Parse(options.TryGetValue("bind", out var bind) && bind != null ? bind : "127.0.0.1");
         // A stand-in answers this machine only; it never listens on a real network.
-        if (!IPAddress.IsLoopback(address))
+        if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || !IPAddress.IsLoopback(address))
         {
-            Console.Error.WriteLine("--bind must be a loopback address (127.x.x.x or ::1).");
+            Console.Error.WriteLine("--bind must be an IPv4 loopback address (127.x.x.x).");
             return 2;
         }
         var psnPort = options.TryGetValue("psn-port", out var port) && port != null ? int.Parse(port) : 9300;

@@ -36,7 +36,8 @@ public class SetupTests
         var stateFile = Path.Combine(temp.FullName, "sc-state");
         File.WriteAllText(stateFile, "stopped\n");
         using var app = Process.Start(fakeApp, "60");
-        using var caller = Process.Start("sleep", "1");
+        // The caller outlives the setup's own start, so only a setup that waited finishes after it.
+        using var caller = Process.Start("sleep", "5");
 
         using var setup = StartDotnet("DilemmaSetup.dll", $"--mode full --wait-pid {caller.Id}", startInfo =>
         {

@@ -1,9 +1,6 @@
 using System.IO;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using PlayStationStandIn;
 using Polyfills;
@@ -48,7 +45,7 @@ public sealed class AutomaticRegistrationTests : IDisposable
         Assert.True(code == 0, output);
         Assert.Contains("\"method\":\"automatic\"", output);
         var registration = CredentialStore.GetRegistration(_credentials, "ps5-auto", account.Id);
-        Assert.True(_console.IssuedRegistrations.ContainsKey(registration!.RegistKey.TrimEnd('0')));
+        Assert.True(_console.IssuedRegistrations.ContainsKey(registration!.RegistKey.Substring(0, 16)));
     }
 
     [Fact]
@@ -66,6 +63,20 @@ public sealed class AutomaticRegistrationTests : IDisposable
         Assert.Equal("pin", printed.GetProperty("method").GetString());
         Assert.Contains("not signed in to a PS5 with host id \"ps5-other\"", printed.GetProperty("automaticFailure").GetString());
         Assert.NotNull(CredentialStore.GetRegistration(_credentials, "ps5-other", account.Id));
+    }
+
+    [Fact]
+    public async Task Facade_ForAConsolePsnDoesNotKnow_RegistersWithThePinTypedInTheDialog()
+    {
+        var account = await SignInAsync();
+        using var facade = new RemotePlayFacade(_credentials);
+
+        var registering = facade.RegisterAutomaticallyAsync(Host, "ps5-other", "", account.Id);
+        await HostRun.AnswerDialogAsync(_console.LinkDevicePin, "Register");
+        var summary = await registering.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal("pin", summary.RegistrationMethod);
+        Assert.True(facade.IsRegistered("ps5-other", account.Id));
     }
 
     [Fact]
@@ -99,28 +110,17 @@ public sealed class AutomaticRegistrationTests : IDisposable
         Assert.Contains("PSN: The access token is unknown or expired.", error.Message);
     }
 
-    [Fact]
-    public void SelfTest_PassesOnTheRealRequestAndAnswerCode() => Assert.True(PlayStationAutomaticRegistration.SelfTest());
-
     private static RemotePlayAccount Account(string id, string? token) => new()
     {
         Id = id, AccessToken = token, AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddMinutes(4),
         PsnAccountId = Convert.ToBase64String(BitConverter.GetBytes(ulong.Parse(id)))
     };
 
-    // Signs the stand-in's account in through its PSN's authorize and token endpoints and stores it.
+    // Signs the stand-in's account in through account-login, which stores it.
     private async Task<RemotePlayAccount> SignInAsync()
     {
-        var form = PsnOAuth.ParseQuery(new Uri(await HostRun.RedirectWithCodeAsync(Psn)).Query.TrimStart('?'));
-        form["grant_type"] = "authorization_code";
-        form["redirect_uri"] = PsnRedirectPrompt.RedirectPrefix;
-        using var request = new HttpRequestMessage(HttpMethod.Post, Psn + new Uri(PsnOAuth.TokenAddress).AbsolutePath) { Content = new FormUrlEncodedContent(form) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(PsnOAuth.ClientId + ":" + PsnOAuth.ClientSecret)));
-        var token = PsnOAuth.Text(await PsnOAuth.SendAsync(request, default), "access_token")!;
-        Assert.True(_console.IsIssuedAccessToken(token, out var userId));
-        var account = Account(userId, token);
-        CredentialStore.UpsertAccount(_credentials, account);
-        return account;
+        var (code, output, error) = await HostRun.AccountLoginAsync(_credentials);
+        Assert.True(code == 0, error);
+        return CredentialStore.GetAccount(_credentials, JsonDocument.Parse(output).RootElement.GetProperty("Id").GetString()!)!;
     }
 }

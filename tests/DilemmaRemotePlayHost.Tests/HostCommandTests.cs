@@ -1,12 +1,25 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Xunit;
 
 namespace DilemmaRemotePlayHost.Tests;
 
 public class HostCommandTests
 {
+    [Fact]
+    public async Task SelfTest_RunsTheRegistrationRequestAndAnswerCode()
+    {
+        var (code, output) = await HostRun.RunAsync("self-test");
+
+        Assert.Equal(0, code);
+        var printed = JsonDocument.Parse(output).RootElement;
+        Assert.True(printed.GetProperty("ok").GetBoolean());
+        Assert.True(printed.GetProperty("protocolSelfTests").GetBoolean());
+        Assert.True(printed.GetProperty("automaticRegistrationSelfTests").GetBoolean());
+    }
+
     [Fact]
     public async Task RegistrationStatus_ReportsUnregisteredForAnEmptyStore()
     {

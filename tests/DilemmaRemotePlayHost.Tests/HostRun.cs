@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Polyfills;
 using System.Windows.Forms;
 using Xunit;
@@ -34,34 +35,61 @@ internal static class HostRun
     public static string TempFile(string name) =>
         Path.Combine(Path.GetTempPath(), "dilemma-tests-" + Guid.NewGuid().ToString("N"), name);
 
-    /// <summary>A redirect URL carrying a fresh code from the stand-in PSN's authorize endpoint.</summary>
-    public static async Task<string> RedirectWithCodeAsync(string psnBase)
+    /// <summary>
+    /// Runs account-login and pastes the given redirect URL into its sign-in window; by default, as a user
+    /// with no browser would, the one the stand-in's PSN answers to the address the host printed.
+    /// </summary>
+    public static async Task<(int ExitCode, string Output, string Error)> AccountLoginAsync(string credentials, string? redirectUrl = null)
     {
+        var (output, error) = (new StringWriter(), new StringWriter());
+        var (stdout, stderr) = (Console.Out, Console.Error);
+        Console.SetOut(output);
+        Console.SetError(error);
+        try
+        {
+            var main = Program.Main(new[] { "account-login", "--credentials", credentials });
+            // The host prints where to sign in before the window opens.
+            var form = await OpenDialogAsync();
+            Answer(form, redirectUrl ?? await RedirectFromPrintedAddressAsync(error.ToString()), "Complete Sign In");
+            return (await main.WaitAsync(TimeSpan.FromSeconds(20)), output.ToString(), error.ToString());
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
+        }
+    }
+
+    private static async Task<string> RedirectFromPrintedAddressAsync(string printed)
+    {
+        var address = Regex.Match(printed, @"Sign in at: (\S+)");
+        Assert.True(address.Success, printed);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var answer = await http.GetAsync(psnBase + new Uri(PsnOAuth.AuthorizeAddress).AbsolutePath +
-            "?response_type=code&client_id=" + PsnOAuth.ClientId + "&redirect_uri=" + Uri.EscapeDataString(PsnRedirectPrompt.RedirectPrefix));
+        using var answer = await http.GetAsync(address.Groups[1].Value);
         return answer.Headers.Location!.ToString();
     }
 
     /// <summary>Types the text into the open dialog's box and presses its button, on the dialog's own thread.</summary>
-    public static async Task AnswerDialogAsync(string text, string button)
+    public static async Task AnswerDialogAsync(string text, string button) => Answer(await OpenDialogAsync(), text, button);
+
+    private static async Task<Form> OpenDialogAsync()
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(50))
         {
             var form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
             if (form is { IsHandleCreated: true, Visible: true })
-            {
-                form.Invoke(new Action(() =>
-                {
-                    Descendants(form).OfType<TextBox>().Single().Text = text;
-                    Descendants(form).OfType<Button>().Single(b => b.Text == button).PerformClick();
-                }));
-                return;
-            }
+                return form;
 
             Assert.True(DateTime.UtcNow < deadline, "The dialog did not open.");
         }
     }
+
+    private static void Answer(Form form, string text, string button) =>
+        form.Invoke(new Action(() =>
+        {
+            Descendants(form).OfType<TextBox>().Single().Text = text;
+            Descendants(form).OfType<Button>().Single(b => b.Text == button).PerformClick();
+        }));
 
     private static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));

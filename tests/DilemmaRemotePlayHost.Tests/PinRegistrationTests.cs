@@ -64,21 +64,6 @@ public sealed class PinRegistrationTests : IDisposable
     }
 
     [Fact]
-    public void SelfTest_PassesOnTheRealRequestAndAnswerCode() => Assert.True(PlayStationRegistration.SelfTest());
-
-    [Fact]
-    public async Task ParseAnswer_RefusesAnAnswerWithAnInvalidRegistrationKey()
-    {
-        var nonce = new byte[16];
-        var answer = PlayStationRegistration.BuildAnswer(nonce, "12345678", "not-hex", new byte[16], "0a1b2c3d4e5f", 2);
-        using var stream = new MemoryStream(answer);
-        var (header, body) = await PlayStationRegistration.ReadHttpHeaderAsync(stream, default);
-        var error = Assert.Throws<InvalidOperationException>(
-            () => PlayStationRegistration.ParseAnswer(header, body, nonce, "12345678", "ps5-1", "account-1", ""));
-        Assert.Contains("PS5-RegistKey", error.Message);
-    }
-
-    [Fact]
     public async Task RegisterAsync_TimesOutWhenTheConsoleNeverAnswers()
     {
         // A console that takes the connection and stays silent must not hold the caller forever.

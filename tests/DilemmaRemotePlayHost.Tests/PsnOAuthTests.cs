@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Text.Json;
 using PlayStationStandIn;
 using Polyfills;
@@ -36,7 +35,7 @@ public sealed class PsnOAuthTests : IDisposable
     [Fact]
     public async Task AccountLogin_PrintsAndStoresTheAccountPsnSignedIn()
     {
-        var (exit, output, _) = await RunAccountLoginAsync(await HostRun.RedirectWithCodeAsync(PsnBase));
+        var (exit, output, _) = await HostRun.AccountLoginAsync(_credentials);
 
         Assert.Equal(0, exit);
         var printed = JsonDocument.Parse(output).RootElement;
@@ -51,7 +50,7 @@ public sealed class PsnOAuthTests : IDisposable
     [Fact]
     public async Task AccountLogin_WithAnUnknownCode_EndsWithPsnsErrorAndStoresNothing()
     {
-        var (exit, _, error) = await RunAccountLoginAsync(PsnRedirectPrompt.RedirectPrefix + "?code=not-issued");
+        var (exit, _, error) = await HostRun.AccountLoginAsync(_credentials, PsnRedirectPrompt.RedirectPrefix + "?code=not-issued");
 
         Assert.Equal(1, exit);
         Assert.Contains("PSN: Invalid authorization code.", error);
@@ -61,9 +60,8 @@ public sealed class PsnOAuthTests : IDisposable
     [Fact]
     public async Task RefreshIfNeeded_RenewsAnExpiredTokenAndKeepsAValidOne()
     {
-        var login = PsnOAuth.LoginAsync();
-        await HostRun.AnswerDialogAsync(await HostRun.RedirectWithCodeAsync(PsnBase), "Complete Sign In");
-        var account = await login.WaitAsync(TimeSpan.FromSeconds(20));
+        var (_, output, _) = await HostRun.AccountLoginAsync(_credentials);
+        var account = CredentialStore.GetAccount(_credentials, JsonDocument.Parse(output).RootElement.GetProperty("Id").GetString()!)!;
 
         var refreshed = await PsnOAuth.RefreshIfNeededAsync(account with { AccessTokenExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) });
 
@@ -88,24 +86,5 @@ public sealed class PsnOAuthTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => PsnOAuth.RefreshIfNeededAsync(account));
 
         Assert.Contains("Sign in to PlayStation again", error.Message);
-    }
-
-    private async Task<(int Exit, string Output, string Error)> RunAccountLoginAsync(string redirectUrl)
-    {
-        var (savedOut, savedError) = (Console.Out, Console.Error);
-        var (output, error) = (new StringWriter(), new StringWriter());
-        Console.SetOut(output);
-        Console.SetError(error);
-        try
-        {
-            var main = Program.Main(new[] { "account-login", "--credentials", _credentials });
-            await HostRun.AnswerDialogAsync(redirectUrl, "Complete Sign In");
-            return (await main.WaitAsync(TimeSpan.FromSeconds(20)), output.ToString(), error.ToString());
-        }
-        finally
-        {
-            Console.SetOut(savedOut);
-            Console.SetError(savedError);
-        }
     }
 }

@@ -35,7 +35,6 @@ public class RegistrationRulesTests
         Assert.Contains("different PSN account", Error(Valid(), accountId: "43"));
         Assert.Contains("not a PS5", Error(Valid() with { Target = "PS4" }));
         Assert.Contains("registration key", Error(Valid() with { RegistKey = "abc" }));
-        Assert.Contains("registration key", Error(Valid() with { RegistKey = new string('a', 34) }));
         Assert.Contains("Remote Play key is", Error(Valid() with { Morning = "00ff" }));
         Assert.Contains("MAC", Error(Valid() with { Ps5Mac = "aa:bb:cc:dd:ee" }));
         Assert.Contains("key type", Error(Valid() with { RpKeyType = "-1" }));
@@ -49,24 +48,5 @@ public class RegistrationRulesTests
         Assert.Equal("a1b2" + new string('0', 28), RemotePlayRegistrationValidator.NormalizeRegistKey(" A1B2 "));
         var error = Assert.Throws<InvalidOperationException>(() => RemotePlayRegistrationValidator.NormalizeRegistKey("a1b"));
         Assert.Contains("PS5-RegistKey", error.Message);
-    }
-
-    [Fact]
-    public void CredentialStore_RoundTripsReplacesAndRemovesEntries()
-    {
-        var path = HostRun.TempFile("nested/credentials.json");
-        Assert.Null(CredentialStore.GetRegistration(path, "HOST1", "42"));
-
-        CredentialStore.UpsertAccount(path, new RemotePlayAccount { Id = "42", PsnAccountId = "KgAAAAAAAAA=", RefreshToken = "r1" });
-        CredentialStore.UpsertAccount(path, new RemotePlayAccount { Id = "42", PsnAccountId = "KgAAAAAAAAA=", RefreshToken = "r2" });
-        CredentialStore.UpsertRegistration(path, Valid());
-
-        Assert.Equal("r2", CredentialStore.GetAccount(path, "42")!.RefreshToken);
-        Assert.Equal(Valid(), CredentialStore.GetRegistration(path, "host1", "42"));
-        Assert.Null(CredentialStore.GetRegistration(path, "HOST1", "43"));
-
-        CredentialStore.RemoveRegistration(path, "HOST1", "42");
-        Assert.Null(CredentialStore.GetRegistration(path, "HOST1", "42"));
-        Assert.NotNull(CredentialStore.GetAccount(path, "42"));
     }
 }

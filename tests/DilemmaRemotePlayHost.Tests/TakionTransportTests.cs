@@ -38,7 +38,10 @@ public class TakionTransportTests
         await using var transport = await connect.WaitAsync(Limit);
 
         var launch = transport.LaunchControllerStreamAsync("session", Crypto, false, null, null, CancellationToken.None);
-        var big = await console.ReceiveAsync().WaitAsync(Limit);
+        // An INIT-ACK that arrives after the transport's answer timeout makes it repeat INIT: skip those.
+        UdpReceiveResult big;
+        do big = await console.ReceiveAsync().WaitAsync(Limit);
+        while (TryDecodeInit(big.Buffer, out _, out _));
         Assert.True(TryDecodeBig(big.Buffer, out var encryptedSpec, out _, out _));
         Assert.True(TryDecodeLaunchSpec(Crypto.EncryptLaunchSpec(encryptedSpec), out var spec));
         // Signed with the right handshake key, but over a key other than the one BANG carries.
