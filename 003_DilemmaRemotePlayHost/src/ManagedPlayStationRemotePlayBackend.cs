@@ -157,6 +157,8 @@ internal sealed class ManagedPlayStationRemotePlayBackend : IRemotePlayBackend, 
         }
         catch
         {
+            // The microphone connect belonged to the channel disposed below.
+            _microphoneControlConnected = false;
             // Disposal errors are swallowed so the original connection exception is rethrown
             // unchanged.
             if (takion is not null)

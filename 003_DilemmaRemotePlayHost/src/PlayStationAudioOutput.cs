@@ -233,15 +233,15 @@ internal sealed class PlayStationAudioOutput : IDisposable
             _expected++;
         }
 
-        // If the buffer still exceeds the limit, resynchronise on the oldest key and drop the
-        // oldest entries until only ReorderLimit remain.
+        // If the buffer still exceeds the limit, drop the oldest entries until only ReorderLimit
+        // remain and resynchronise on the oldest key left.
         if (_jitter.Count > ReorderLimit)
         {
-            _expected = FindOldest();
             while (_jitter.Count > ReorderLimit)
             {
                 _jitter.Remove(FindOldest());
             }
+            _expected = FindOldest();
         }
     }
 

@@ -50,7 +50,7 @@ internal sealed class PlayStationSessionCrypto
             ambassador[i] = (byte)(diceMan ^ KeysB[offsetB + i]);
         }
 
-        return new PlayStationSessionCrypto(ambassador, bright);
+        return new PlayStationSessionCrypto(bright, ambassador);
     }
 
     public byte[] Encrypt(ulong counter, ReadOnlySpan<byte> plaintext) => Transform(counter, plaintext, encrypt: true);

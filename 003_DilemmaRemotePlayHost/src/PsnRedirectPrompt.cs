@@ -56,10 +56,17 @@ internal static class PsnRedirectPrompt
     {
         try
         {
-            // These are process-wide settings made on this thread just before the first window is
-            // created.
+            // These are process-wide settings made on this thread before its window is created. The
+            // text rendering default can only be set before the process's first window, so a later
+            // prompt keeps the one already in force.
             Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            try
+            {
+                Application.SetCompatibleTextRenderingDefault(false);
+            }
+            catch (InvalidOperationException)
+            {
+            }
 
             using var form = new Form
             {
@@ -245,6 +252,17 @@ internal static class PsnRedirectPrompt
 
             string? result = null;
 
+            // Text already on the clipboard when the window opens, such as the redirect URL of an
+            // earlier sign-in whose code is used up, is never accepted from the clipboard.
+            string? earlierCopy = null;
+            try
+            {
+                earlierCopy = Clipboard.ContainsText() ? Clipboard.GetText() : null;
+            }
+            catch
+            {
+            }
+
             // Both the paste box and the clipboard watcher use this one check, so only a URL with
             // the redirect prefix and a "code=" part ever closes the window with OK.
             void Accept(string? candidate)
@@ -288,11 +306,11 @@ internal static class PsnRedirectPrompt
                 // tick is skipped and the next one retries.
                 try
                 {
-                    // Any text on the clipboard goes through Accept, so unrelated copied text is
-                    // just ignored until a matching URL appears.
-                    if (Clipboard.ContainsText())
+                    // Any text copied since the window opened goes through Accept, so unrelated
+                    // copied text is just ignored until a matching URL appears.
+                    if (Clipboard.ContainsText() && Clipboard.GetText() is var copied && copied != earlierCopy)
                     {
-                        Accept(Clipboard.GetText());
+                        Accept(copied);
                     }
                 }
                 catch

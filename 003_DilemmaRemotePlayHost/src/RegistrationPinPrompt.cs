@@ -47,7 +47,9 @@ internal static class RegistrationPinPrompt
         try
         {
             Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            // Settable only before the process's first window; a later prompt keeps the one in force.
+            try { Application.SetCompatibleTextRenderingDefault(false); }
+            catch (InvalidOperationException) { }
 
             using var form = new Form
             {

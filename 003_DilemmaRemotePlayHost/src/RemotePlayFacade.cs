@@ -227,14 +227,15 @@ public sealed partial class RemotePlayFacade : IAsyncDisposable, IDisposable
     {
         if (_disposed) return;
         // Dispose blocks on the async disconnect and ignores its errors, so disposing never
-        // throws; a second call returns early.
-        try { DisconnectAsync().GetAwaiter().GetResult(); } catch { }
+        // throws; a second call returns early. The flag is set first, so a connect that has not
+        // yet published its session sees it and tears that session down itself.
         _disposed = true;
+        try { DisconnectAsync().GetAwaiter().GetResult(); } catch { }
     }
     public async ValueTask DisposeAsync()
     {
         if (_disposed) return;
-        try { await DisconnectAsync().ConfigureAwait(false); } catch { }
         _disposed = true;
+        try { await DisconnectAsync().ConfigureAwait(false); } catch { }
     }
 }

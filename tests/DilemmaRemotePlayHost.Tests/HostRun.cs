@@ -37,9 +37,11 @@ internal static class HostRun
 
     /// <summary>
     /// Runs account-login and pastes the given redirect URL into its sign-in window; by default, as a user
-    /// with no browser would, the one the stand-in's PSN answers to the address the host printed.
+    /// with no browser would, the one the stand-in's PSN answers to the address the host printed. The
+    /// window is answered once it has stayed open for answerAfter.
     /// </summary>
-    public static async Task<(int ExitCode, string Output, string Error)> AccountLoginAsync(string credentials, string? redirectUrl = null)
+    public static async Task<(int ExitCode, string Output, string Error)> AccountLoginAsync(string credentials, string? redirectUrl = null,
+        TimeSpan answerAfter = default)
     {
         var (output, error) = (new StringWriter(), new StringWriter());
         var (stdout, stderr) = (Console.Out, Console.Error);
@@ -50,6 +52,7 @@ internal static class HostRun
             var main = Program.Main(new[] { "account-login", "--credentials", credentials });
             // The host prints where to sign in before the window opens.
             var form = await OpenDialogAsync();
+            await Task.Delay(answerAfter);
             Answer(form, redirectUrl ?? await RedirectFromPrintedAddressAsync(error.ToString()), "Complete Sign In");
             return (await main.WaitAsync(TimeSpan.FromSeconds(20)), output.ToString(), error.ToString());
         }

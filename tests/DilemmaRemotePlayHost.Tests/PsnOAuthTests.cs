@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net;
 using System.Text.Json;
+using System.Windows.Forms;
 using PlayStationStandIn;
 using Polyfills;
 using Xunit;
@@ -58,6 +59,24 @@ public sealed class PsnOAuthTests : IDisposable
     }
 
     [Fact]
+    public async Task AccountLogin_WaitsForANewRedirectWhenAnEarlierOneIsOnTheClipboard()
+    {
+        // The redirect URL of an earlier sign-in, its code spent, is on the clipboard when the window opens.
+        OnStaThread(() => Clipboard.SetText(PsnRedirectPrompt.RedirectPrefix + "?code=used-before"));
+        try
+        {
+            // Several of the window's clipboard checks pass before the new redirect URL is pasted.
+            var (exit, _, error) = await HostRun.AccountLoginAsync(_credentials, answerAfter: TimeSpan.FromSeconds(2));
+
+            Assert.True(exit == 0, error);
+        }
+        finally
+        {
+            OnStaThread(Clipboard.Clear);
+        }
+    }
+
+    [Fact]
     public async Task RefreshIfNeeded_RenewsAnExpiredTokenAndKeepsAValidOne()
     {
         var (_, output, _) = await HostRun.AccountLoginAsync(_credentials);
@@ -86,5 +105,13 @@ public sealed class PsnOAuthTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => PsnOAuth.RefreshIfNeededAsync(account));
 
         Assert.Contains("Sign in to PlayStation again", error.Message);
+    }
+
+    private static void OnStaThread(Action action)
+    {
+        var thread = new Thread(() => action());
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
     }
 }
