@@ -18,13 +18,13 @@ internal sealed class PlayStationSessionCrypto
     // Placeholder for the 512-byte session key table B.
     private static readonly byte[] KeysB = new byte[512];
 
-    private readonly byte[] _bright;
-    private readonly byte[] _ambassador;
+    private readonly byte[] _aesKey;
+    private readonly byte[] _ivSeed;
 
-    private PlayStationSessionCrypto(byte[] bright, byte[] ambassador)
+    private PlayStationSessionCrypto(byte[] aesKey, byte[] ivSeed)
     {
-        _bright = bright;
-        _ambassador = ambassador;
+        _aesKey = aesKey;
+        _ivSeed = ivSeed;
     }
 
     public static PlayStationSessionCrypto Create(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> morning)
@@ -36,21 +36,21 @@ internal sealed class PlayStationSessionCrypto
         if (KeysA.Length != 512 || KeysB.Length != 512)
             throw new InvalidOperationException("PS5 Remote Play session key tables are invalid.");
 
-        var bright = new byte[16];
-        var ambassador = new byte[16];
+        var aesKey = new byte[16];
+        var ivSeed = new byte[16];
         var offsetA = (nonce[0] >> 3) * 16;
         var offsetB = (nonce[7] >> 3) * 16;
         for (var i = 0; i < 16; i++)
         {
             var unscrambled = (byte)(nonce[i] - 45 - i);
-            bright[i] = (byte)(unscrambled ^ KeysA[offsetA + i]);
+            aesKey[i] = (byte)(unscrambled ^ KeysA[offsetA + i]);
 
-            var diceMan = (byte)(morning[i] + 24 + i);
-            diceMan ^= nonce[i];
-            ambassador[i] = (byte)(diceMan ^ KeysB[offsetB + i]);
+            var mixed = (byte)(morning[i] + 24 + i);
+            mixed ^= nonce[i];
+            ivSeed[i] = (byte)(mixed ^ KeysB[offsetB + i]);
         }
 
-        return new PlayStationSessionCrypto(bright, ambassador);
+        return new PlayStationSessionCrypto(aesKey, ivSeed);
     }
 
     public byte[] Encrypt(ulong counter, ReadOnlySpan<byte> plaintext) => Transform(counter, plaintext, encrypt: true);
@@ -67,7 +67,7 @@ internal sealed class PlayStationSessionCrypto
     private byte[] Transform(ulong counter, ReadOnlySpan<byte> input, bool encrypt)
     {
         var counterInput = new byte[24];
-        _ambassador.CopyTo(counterInput, 0);
+        _ivSeed.CopyTo(counterInput, 0);
         BinaryPrimitives.WriteUInt64BigEndian(counterInput.AsSpan(16, 8), counter);
 
         byte[] iv;
@@ -79,13 +79,12 @@ internal sealed class PlayStationSessionCrypto
         aes.BlockSize = 128;
         aes.Mode = CipherMode.ECB;
         aes.Padding = PaddingMode.None;
-        aes.Key = _bright;
+        aes.Key = _aesKey;
         using var encryptor = aes.CreateEncryptor();
 
         var chain = iv;
         var output = new byte[input.Length];
         var keyStream = new byte[16];
-        var previousCiphertext = new byte[16];
 
         for (var offset = 0; offset < input.Length; offset += 16)
         {
@@ -98,11 +97,7 @@ internal sealed class PlayStationSessionCrypto
             if (count == 16)
             {
                 if (encrypt) Buffer.BlockCopy(output, offset, chain, 0, 16);
-                else
-                {
-                    input.Slice(offset, 16).CopyTo(previousCiphertext);
-                    Buffer.BlockCopy(previousCiphertext, 0, chain, 0, 16);
-                }
+                else input.Slice(offset, 16).CopyTo(chain);
             }
         }
 
