@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace DilemmaRemotePlayHost;
 
 /// <summary>
@@ -75,24 +73,24 @@ internal sealed class ManagedPlayStationRemotePlayBackend : IRemotePlayBackend, 
             options.Host, options.Registration.RegistKey, ct).ConfigureAwait(false);
         StatusChanged?.Invoke(this, new("session-init-ok",
             $"PlayStation 5 accepted Remote Play session-init (RP-Version {initResult.RpVersion})."));
-        byte[] ap;
-        byte[] aq;
+        byte[] registKey;
+        byte[] morning;
         try
         {
             // Both stored values must be 16 bytes of hex. The first authenticates the control
             // channel, and the second, together with the session-init nonce, seeds the session
             // crypto.
-            ap = Convert.FromHexString(options.Registration.RegistKey.Trim());
-            aq = Convert.FromHexString(options.Registration.Morning.Trim());
+            registKey = Convert.FromHexString(options.Registration.RegistKey.Trim());
+            morning = Convert.FromHexString(options.Registration.Morning.Trim());
         }
         catch (FormatException ex)
         {
             throw new InvalidOperationException(
                 "The stored PS5 Remote Play session credentials are not valid hexadecimal.", ex);
         }
-        if (ap.Length != 16 || aq.Length != 16)
+        if (registKey.Length != 16 || morning.Length != 16)
             throw new InvalidOperationException("The stored PS5 Remote Play session credentials have an invalid length.");
-        var crypto = PlayStationSessionCrypto.Create(initResult.Nonce, aq);
+        var crypto = PlayStationSessionCrypto.Create(initResult.Nonce, morning);
         // These locals own the channel and transport until they are handed to the fields below.
         // They are nulled after hand-off, so the catch block disposes only what the failed attempt
         // opened.
@@ -102,7 +100,7 @@ internal sealed class ManagedPlayStationRemotePlayBackend : IRemotePlayBackend, 
         {
             StatusChanged?.Invoke(this, new("control-auth", "Authenticating the encrypted PlayStation 5 Remote Play control channel."));
             var authResult = await PlayStationControlChannel.AuthenticateAsync(
-                options.Host, crypto, ap, ct).ConfigureAwait(false);
+                options.Host, crypto, registKey, ct).ConfigureAwait(false);
             controlChannel = authResult.Channel;
             StatusChanged?.Invoke(this, new("control-auth-ok",
                 $"Encrypted Remote Play control authentication accepted (server type {authResult.ServerType})."));
