@@ -1,16 +1,7 @@
-using System.Buffers.Binary;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Windows.Forms;
-using Concentus;
-using Concentus.Enums;
-using NAudio.Wave;
 
 namespace DilemmaRemotePlayHost;
 
@@ -45,7 +36,7 @@ internal static class PlayStationControlChannel
 
         var clientDid = CreateDid();
         // The first argument of Encrypt differs for every field sent (0 to 4), and the channel
-        // created below continues at encryptedCounter 5. Reordering or adding fields here means
+        // created below continues at localCounter 5. Reordering or adding fields here means
         // changing that starting value as well.
         var encryptedRegistKey = Convert.ToBase64String(crypto.Encrypt(0, registKey));
         var encryptedDid = Convert.ToBase64String(crypto.Encrypt(1, clientDid));
@@ -87,7 +78,7 @@ internal static class PlayStationControlChannel
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new TimeoutException("Timed out connecting to the PS5 Remote Play control endpoint on TCP 9295.");
+                throw new TimeoutException($"Timed out connecting to the PS5 Remote Play control endpoint on TCP {RemotePlayPort}.");
             }
             catch (SocketException ex)
             {
@@ -112,7 +103,7 @@ internal static class PlayStationControlChannel
                 }
 
                 // Bytes received after the blank line may already belong to the encrypted stream,
-                // so they are kept and passed on as the channel's initial buffer.
+                // so they are kept and passed on as the channel's pending bytes.
                 var responseRead = await ReadHttpHeaderAndRemainderAsync(stream, ioTimeout.Token, ct);
                 var response = ParseHttpResponseHeader(Encoding.ASCII.GetString(responseRead.Header));
                 if (response.StatusCode != 200)
@@ -145,7 +136,7 @@ internal static class PlayStationControlChannel
                 }
 
                 // Decrypting with index 0 and finding 0x02 in the first byte is the check that
-                // both sides derived the same session keys. The channel's responseCounter starts
+                // both sides derived the same session keys. The channel's remoteCounter starts
                 // at 1 because index 0 is consumed here.
                 var decryptedServerType = crypto.Decrypt(0, encryptedServerType);
                 if (decryptedServerType.Length == 0 || decryptedServerType[0] != 0x02)
