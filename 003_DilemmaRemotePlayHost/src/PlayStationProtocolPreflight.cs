@@ -96,7 +96,7 @@ internal static class PlayStationProtocolPreflight
         // when earlier ones timed out.
         var message = lastError is TimeoutException
             ? "The PS5 Remote Play endpoint did not answer before the timeout. Make sure Remote Play is enabled and the PS5 is awake/on the same network."
-            : "The PS5 was found, but its Remote Play TCP endpoint on port 9295 is not accepting connections.";
+            : $"The PS5 was found, but its Remote Play TCP endpoint on port {RemotePlayPort} is not accepting connections.";
         return Fail(host, accountValid, tcpReachable: false, 0, message);
     }
 

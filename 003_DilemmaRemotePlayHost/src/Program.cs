@@ -269,7 +269,7 @@ internal static class Program
         backend.StatusChanged += (_, status) =>
             Status(status.Code, new { message = status.Message });
 
-        var options2 = new RemotePlaySessionOptions
+        var sessionOptions = new RemotePlaySessionOptions
         {
             Host = host,
             HostId = hostId,
@@ -284,7 +284,7 @@ internal static class Program
             MicrophoneDeviceName = Option(options, "microphone-device-name")
         };
 
-        await backend.ConnectAsync(options2, lifetime.Token).ConfigureAwait(false);
+        await backend.ConnectAsync(sessionOptions, lifetime.Token).ConfigureAwait(false);
         // Sends a neutral state right after connecting, so the console starts from released input.
         await backend.SetControllerStateAsync(new RemotePlayControllerState(), lifetime.Token)
             .ConfigureAwait(false);

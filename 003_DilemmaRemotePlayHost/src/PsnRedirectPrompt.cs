@@ -377,7 +377,7 @@ internal static class PsnRedirectPrompt
             Height = 32,
             FlatStyle = FlatStyle.Flat,
             BackColor = baseColor,
-            ForeColor = accent ? ColorTranslator.FromHtml("#0C0F13") : TextColor
+            ForeColor = accent ? BgColor : TextColor
         };
         button.FlatAppearance.BorderSize = 1;
         button.FlatAppearance.BorderColor = accent ? AccentColor : BorderColor;

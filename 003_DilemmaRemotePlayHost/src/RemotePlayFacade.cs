@@ -77,7 +77,7 @@ public sealed partial class RemotePlayFacade : IAsyncDisposable, IDisposable
     }
 
     // Register a PS5. Automatic registration is tried first; only an
-    // automatic-method failure falls back to the four-digit PIN. Other
+    // automatic-method failure falls back to the eight-digit PIN. Other
     // failures bubble out directly.
     public async Task<RemotePlayRegistrationSummary> RegisterAutomaticallyAsync(string host, string hostId, string hostName, string accountId, CancellationToken ct = default)
     {
